@@ -39,9 +39,10 @@ public class SoforthilfeTests
     [Fact]
     public void SessionRunsTheConfiguredRustDeskUntilDisposed()
     {
-        var session = PortableSession.Start(Program.Configuration());
+        var config = Program.Configuration();
+        var session = PortableSession.Start(config);
         var file = Path.GetFileName(Assert.Single(Directory.GetFiles(session.Folder)));
-        Assert.Equal("rustdesk-host=rustdesk.norraro.example,relay=rustdesk.norraro.example,key=" + Program.Configuration().PublicKey + ",.exe", file);
+        Assert.Equal("rustdesk-host=rustdesk.norraro.example,relay=rustdesk.norraro.example,key=" + config.PublicKey + ",.exe", file);
         Thread.Sleep(500);
         Assert.True(session.IsRunning);
         var id = session.Process.Id;
