@@ -1,6 +1,9 @@
 // Stand-in for the RustDesk 1.5.0 client, which is not rebuilt here. Like RustDesk, it reads host=, relay=
-// and key= from its own file name; its window shows a random ID and one-time session password and what it read.
+// and key= from its own file name, or the config string after "-licensed-" there (reversed URL-safe base64 of
+// JSON); its window shows a random ID and one-time session password and what it read.
 using System.Reflection;
+using System.Text;
+using System.Web.Script.Serialization;
 
 namespace RustDesk;
 
@@ -9,9 +12,13 @@ internal static class Program
     [STAThread]
     static void Main()
     {
-        var values = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly()!.Location).Split(',')
-            .Select(part => part.Split(['='], 2)).Where(pair => pair.Length == 2)
-            .ToDictionary(pair => pair[0].Substring(pair[0].LastIndexOf('-') + 1), pair => pair[1]);
+        var name = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly()!.Location);
+        var licensed = name.IndexOf("-licensed-", StringComparison.Ordinal);
+        var config = licensed < 0 ? "" : new string(name.Substring(licensed + 10).Reverse().ToArray()).Replace('-', '+').Replace('_', '/');
+        var values = licensed >= 0
+            ? new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(Convert.FromBase64String(config.PadRight((config.Length + 3) / 4 * 4, '='))))
+            : name.Split(',').Select(part => part.Split(['='], 2)).Where(pair => pair.Length == 2)
+                .ToDictionary(pair => pair[0].Substring(pair[0].LastIndexOf('-') + 1), pair => pair[1]);
         string Value(string name) => values.TryGetValue(name, out var value) ? value : "";
         var random = new Random();
         var password = new string(Enumerable.Range(0, 8).Select(_ => "abcdefghijkmnpqrstuvwxyz23456789"[random.Next(32)]).ToArray());

@@ -52,6 +52,15 @@ public class SoforthilfeTests
     }
 
     [Fact]
+    public void SessionStartsWithAKeyThatAFileNameCannotHold()
+    {
+        using var session = PortableSession.Start(SetupConfig.Parse("""{"IdServer":"id.example","RelayServer":"relay.example","PublicKey":"ab/cd+ef="}"""));
+        Assert.Single(Directory.GetFiles(session.Folder));
+        Thread.Sleep(500);
+        Assert.True(session.IsRunning);
+    }
+
+    [Fact]
     public void WindowFollowsTheSession()
     {
         using var form = new SupportForm(Program.Configuration());
