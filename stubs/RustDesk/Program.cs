@@ -14,9 +14,10 @@ internal static class Program
     {
         var name = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly()!.Location);
         var licensed = name.IndexOf("-licensed-", StringComparison.Ordinal);
-        var config = licensed < 0 ? "" : new string(name.Substring(licensed + 10).Reverse().ToArray()).Replace('-', '+').Replace('_', '/');
+        Dictionary<string, string> Config(string text) => new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
+            Encoding.UTF8.GetString(Convert.FromBase64String(text.PadRight((text.Length + 3) / 4 * 4, '='))));
         var values = licensed >= 0
-            ? new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(Convert.FromBase64String(config.PadRight((config.Length + 3) / 4 * 4, '='))))
+            ? Config(new string(name.Substring(licensed + 10).Reverse().ToArray()).Replace('-', '+').Replace('_', '/'))
             : name.Split(',').Select(part => part.Split(['='], 2)).Where(pair => pair.Length == 2)
                 .ToDictionary(pair => pair[0].Substring(pair[0].LastIndexOf('-') + 1), pair => pair[1]);
         string Value(string name) => values.TryGetValue(name, out var value) ? value : "";
