@@ -30,7 +30,7 @@ internal static class Program
                     NoPortalAccount = false, NoSoftwareInstallation = false,
                     GuestCredentials = "standalone-id-password", PermanentAccess = false,
                     UnattendedAccess = false,
-                    VmTestOnly = false
+                    VmTestOnly
                 }));
                 return 0;
             }
